@@ -5,6 +5,16 @@ using System.Reflection;
 namespace InfernoSkinFix
 {
     /// <summary>
+    /// What one ApplyHooks statement does: a += (add_ accessor) installs a run hook, a -= (remove_
+    /// accessor) takes off a cleanup hook that UndoHooks put on.
+    /// </summary>
+    internal enum HookPlanAction
+    {
+        Install,
+        RemoveCleanup,
+    }
+
+    /// <summary>
     /// One hook registration read from Inferno's ApplyHooks. A null Incompatibility means every
     /// check passed.
     /// </summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using EntityStates.BrotherMonster;
+using MonoMod.RuntimeDetour;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
@@ -49,6 +50,34 @@ namespace InfernoSkinFix
                 typeof(WeaponSlam), DeclaredOnEnter(typeof(WeaponSlam)), "CleanupPillarOnEnter");
 
             return replacements;
+        }
+
+        /// <summary>
+        /// A repair is only available when both its game target and its replacement method exist;
+        /// otherwise Error says which is missing and Enable/Disable stay null.
+        /// </summary>
+        private static void Add(string name, string infernoHookName, Type selfType, MethodBase target, string replacement)
+        {
+            MethodInfo method = typeof(InfernoRepairs).GetMethod(replacement, BindingFlags.NonPublic | BindingFlags.Static);
+            var repair = new HookReplacement { Name = name, InfernoHookName = infernoHookName, SelfType = selfType, Target = target };
+            if (target == null || method == null)
+            {
+                repair.Error = target == null
+                    ? $"{selfType.FullName} has no matching method in the current game"
+                    : $"replacement method InfernoRepairs.{replacement} not found";
+            }
+            else
+            {
+                // The detour exists only while the repair is enabled, so a disabled repair leaves
+                // the game method as it was.
+                repair.Enable = () => repair.Detour = new Hook(target, method);
+                repair.Disable = () =>
+                {
+                    repair.Detour?.Dispose();
+                    repair.Detour = null;
+                };
+            }
+            replacements.Add(repair);
         }
 
         /// <summary>
