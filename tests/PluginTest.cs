@@ -49,6 +49,15 @@ namespace InfernoSkinFix.Tests
                 object collection = typeof(SkinRepairs).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 collection.GetType().GetMethod("Clear").Invoke(collection, null);
             }
+            // Inferno's own UndoHooks (repairs off, or the plugin destroyed) adds a CleanupPillar hook
+            // that stays for the process, one per run.
+            var cleanup = (On.EntityStates.BrotherMonster.WeaponSlam.hook_OnEnter)Delegate.CreateDelegate(
+                typeof(On.EntityStates.BrotherMonster.WeaponSlam.hook_OnEnter),
+                typeof(Inferno.Skill_Misc.HookBehavior).GetMethod("CleanupPillar", BindingFlags.NonPublic | BindingFlags.Static));
+            for (int i = 0; i < 4; i++)
+            {
+                On.EntityStates.BrotherMonster.WeaponSlam.OnEnter -= cleanup;
+            }
             foreach (IList overlays in new IList[] { InfernalEclipse.languageOverlays, InfernalEclipse.languageOverlaysEE })
             {
                 overlays.Cast<R2API.LanguageAPI.LanguageOverlay>().ToList().ForEach(o => o.Remove());

@@ -202,8 +202,7 @@ namespace RoR2
     public struct ResourceAvailability
     {
         private List<Action> callbacks;
-
-        public bool available { get; private set; }
+        private bool available;
 
         public void CallWhenAvailable(Action callback)
         {

@@ -98,11 +98,9 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>A bind pose; only how many a mesh has matters here.</summary>
     public struct Matrix4x4
     {
-        public float m00, m11, m22, m33;
-
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
     }
 
     public struct Color

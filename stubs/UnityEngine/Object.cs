@@ -90,7 +90,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => active = value;
@@ -249,7 +248,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
         public int childCount => children.Count;
-        public Transform root => parentTransform ? parentTransform.root : this;
 
         public Transform GetChild(int index) => children[index];
 
