@@ -38,8 +38,6 @@ namespace UnityEngine
             float sqr = Dot(planeNormal, planeNormal);
             return sqr < 1e-10f ? vector : vector - planeNormal * (Dot(vector, planeNormal) / sqr);
         }
-
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     public struct Quaternion

@@ -20,8 +20,6 @@ namespace UnityEngine
         /// <summary>As in Unity, a destroyed object counts as false.</summary>
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
 
-        public override string ToString() => $"{name} ({GetType().Name})";
-
         public static void Destroy(Object obj)
         {
             if (!obj)
