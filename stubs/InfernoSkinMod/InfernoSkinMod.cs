@@ -50,6 +50,5 @@ namespace InfernoSkinMod
         public string m_parent_name;
         public float m_Radius;
         public float m_Height;
-        public Vector3 m_Center;
     }
 }

@@ -287,5 +287,4 @@ public class DynamicBoneCollider : MonoBehaviour
 {
     public float m_Radius = 0.5f;
     public float m_Height;
-    public Vector3 m_Center;
 }
