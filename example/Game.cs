@@ -181,7 +181,6 @@ namespace InfernoSkinFix.Example
             {
                 GameObject projectile = new GameObject(name);
                 projectile.AddComponent<ProjectileController>();
-                projectile.AddComponent<ProjectileDamage>();
                 return projectile;
             }
             WeaponSlam.waveProjectilePrefab = Projectile("BrotherSunderWave");

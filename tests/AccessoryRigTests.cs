@@ -22,6 +22,8 @@ namespace InfernoSkinFix.Tests
             model.ApplySkin(1);
             model.ApplySkin(1);
 
+            // The second application only re-syncs the rig the first one added.
+            Assert.DoesNotContain("[Error", Log);
             Transform[] bones = Renderer(model, "mdlBandit2Mesh").bones;
             Assert.Equal(new[] { "ROOT", "base", "stomach", "chest", "head", "BanditCoat", "coat.1", "coat.2", "upper_arm.l", "upper_arm.r" },
                 bones.Select(b => b.name));

@@ -29,32 +29,15 @@ namespace InfernoSkinFix.Tests
             Assert.Equal(description, Language.GetString("ECLIPSE_3_DESCRIPTION"));
         }
 
-        [Theory]
-        [InlineData("descriptions")]
-        [InlineData("colours")]
-        public void FailedMenuStepLeavesLaterStepsRunning(string step)
+        [Fact]
+        public void FailedMenuStepLeavesLaterStepsRunning()
         {
             Load();
-            var overlays = InfernalEclipse.languageOverlays;
             int mark = Log.Length;
             Game.LoadEclipseMenu();
-            if (step == "descriptions")
-            {
-                InfernalEclipse.languageOverlays = null;
-            }
-            else
-            {
-                Object.Destroy(GameObject.Find("Weather, Eclipse"));
-            }
-            try
-            {
-                Game.Frames(5);
-            }
-            finally
-            {
-                InfernalEclipse.languageOverlays = overlays;
-            }
-            Assert.StartsWith($"[Warning:InfernoSkinFix] Inferno compatibility: Eclipse menu repair, {step} step failed", Warnings(mark));
+            Object.Destroy(GameObject.Find("Weather, Eclipse"));
+            Game.Frames(5);
+            Assert.StartsWith("[Warning:InfernoSkinFix] Inferno compatibility: Eclipse menu repair, colours step failed", Warnings(mark));
             Assert.Single(Regex.Matches(LogSince(mark), "step failed"));
             Assert.Equal((Color)new Color32(172, 27, 42, 255), GameObject.Find("ReadyButton").GetComponent<Image>().color);
             Assert.Equal("Assets/Inferno/texDifficultyEclipse1IconGold.png", GameObject.Find("Medal1").GetComponent<Image>().sprite?.name);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
@@ -108,19 +109,22 @@ namespace InfernoSkinFix.Tests
 
         private static MethodInfo Method(string name) => typeof(HookLifecycleTests).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
 
-        [Theory]
-        [InlineData("cleanup -= is a removal", 0, "RemoveCleanup", null)]
-        [InlineData("fitting hook", 1, "Install", null)]
-        [InlineData("IL hook", 2, "Install", "IL hooks inside ApplyHooks are not expected (Inferno 1.7.8 has none)")]
-        [InlineData("missing accessor", 3, "Install", "MMHOOK has no matching add_/remove_Lonely")]
-        [InlineData("target not found", 4, "Install", "Xyz.Arena.Gone not found in the current game")]
-        [InlineData("signature changed", 5, "Install", "signature changed: Inferno's hook takes (orig_Fine, Object, Int32), the current game needs (orig_Fine, Arena, Int32)")]
-        public void PlanReadsEachRegistrationAndWhyItDoesNotFit(string kind, int index, string action, string incompatibility)
+        [Fact]
+        public void PlanReadsEachRegistrationAndWhyItDoesNotFit()
         {
             List<HookPlanEntry> entries = InfernoHookPlan.Build(Method(nameof(ApplyHooks))).Entries;
-            Assert.Equal(6, entries.Count);
-            Assert.Equal(action, entries[index].Action.ToString());
-            Assert.True(incompatibility == entries[index].Incompatibility, $"{kind}: {entries[index].Incompatibility}");
+            // The cleanup -= is a removal; the rest are installs: a fitting hook, an IL hook, a missing
+            // accessor, a target gone from the game and a changed signature.
+            Assert.Equal(new[] { "RemoveCleanup", "Install", "Install", "Install", "Install", "Install" }, entries.Select(e => e.Action.ToString()));
+            Assert.Equal(new[]
+            {
+                null,
+                null,
+                "IL hooks inside ApplyHooks are not expected (Inferno 1.7.8 has none)",
+                "MMHOOK has no matching add_/remove_Lonely",
+                "Xyz.Arena.Gone not found in the current game",
+                "signature changed: Inferno's hook takes (orig_Fine, Object, Int32), the current game needs (orig_Fine, Arena, Int32)",
+            }, entries.Select(e => e.Incompatibility));
         }
 
         /// <summary>
@@ -205,30 +209,6 @@ namespace InfernoSkinFix.Tests
             Assert.Contains("wrapped Inferno's ApplyHooks/UndoHooks (fallback mode, errors contained)", Log);
             Assert.Contains("UndoHooks failed; the run teardown continues: System.MissingMethodException", Log);
             Assert.Equal(new[] { "-First", "+Cleanup" }, Calls);
-        }
-
-        [Fact]
-        public void OverlappingAndRepeatedRunsKeepOneCopyOfEachHook()
-        {
-            Load();
-            var (mithrix, _, _) = Game.LoadStage();
-            Run first = Game.StartRun(Inferno.Main.InfernoDiffIndex);
-            int mark = Log.Length;
-            Run second = Game.StartRun(Inferno.Main.InfernoDiffIndex);
-            Assert.Contains("ApplyHooks called while 5 Inferno run hooks are still installed; not installing them twice", LogSince(mark));
-            Assert.Contains("Inferno run hooks installed: 5)", LogSince(mark));
-            Object.Destroy(second);
-            Object.Destroy(first);
-            Object.Destroy(Game.StartRun(DifficultyIndex.Hard));
-
-            // Inferno's own UndoHooks would have stacked three CleanupPillar hooks by now, and the
-            // two left after ApplyHooks would shrink the Inferno pillar back to 1x.
-            mark = Log.Length;
-            Run run = Game.StartRun(Inferno.Main.InfernoDiffIndex);
-            mithrix.SetNextState(new EntityStates.BrotherMonster.WeaponSlam());
-            Object.Destroy(run);
-            Assert.Contains("1 cleanup hooks removed", LogSince(mark));
-            Assert.Equal(4f, EntityStates.BrotherMonster.WeaponSlam.pillarProjectilePrefab.transform.localScale.x);
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using InfernoSkinFix.Example;
 using InfernoSkinMod;
 using RoR2;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -134,10 +135,12 @@ namespace InfernoSkinFix.Tests
         public void GameplayRepairsRunInAnInfernoRunAndThePillarIsResetAfter()
         {
             Load();
+            GameObject ghost = Addressables.LoadAssetAsync<GameObject>(Game.PillarGhostKey).WaitForCompletion();
             var (mithrix, mushrum, encounter) = Game.LoadStage();
             Run run = Game.StartRun(Inferno.Main.InfernoDiffIndex);
+            Inferno.Main.hasFired = true;
             mithrix.SetNextState(new WeaponSlam());
-            Assert.Equal(4f, WeaponSlam.pillarProjectilePrefab.transform.localScale.x);
+            Assert.Equal((4f, 4f), (WeaponSlam.pillarProjectilePrefab.transform.localScale.x, ghost.transform.localScale.x));
             Assert.Equal(3f, WeaponSlam.duration);
             Assert.False(Inferno.Main.hasFired);
             mithrix.SetNextState(new UltChannelState());
@@ -152,8 +155,13 @@ namespace InfernoSkinFix.Tests
             (mithrix, _, _) = Game.LoadStage();
             run = Game.StartRun(DifficultyIndex.Hard);
             mithrix.SetNextState(new WeaponSlam());
-            Assert.Equal(1f, WeaponSlam.pillarProjectilePrefab.transform.localScale.x);
-            Assert.Contains("Mithrix pillar reset to normal size after the Inferno run", Log);
+            Assert.Equal((1f, 1f), (WeaponSlam.pillarProjectilePrefab.transform.localScale.x, ghost.transform.localScale.x));
+            // Inferno's own hooks give the same results in this game, so each repair's own line shows it ran.
+            foreach (string repair in new[] { "WeaponSlam replacement active", "FireWave replacement active", "Mithrix Phase 2 repair active",
+                "SporeGrenade replacement active", "CleanupPillar replacement: Mithrix pillar reset to normal size after the Inferno run (pillar and its visual at 1x)" })
+            {
+                Assert.Contains("Inferno compatibility: " + repair, Log);
+            }
             Object.Destroy(run);
         }
 
@@ -164,6 +172,8 @@ namespace InfernoSkinFix.Tests
             Game.LoadLobby();
             Game.Frames(5);
             Assert.Equal("Assets/Inferno/texDifficultyEclipse3IconGold.png", GameObject.Find("Icon").GetComponent<Image>().sprite.name);
+            // Inferno's own routine sets the same icon in this lobby; only the repair logs it.
+            Assert.Contains("Inferno compatibility: lobby Eclipse icon set for Difficulty.Eclipse3", Log);
             Assert.DoesNotContain("[Warning", Log);
         }
 

@@ -4,7 +4,6 @@ using EntityStates.Missions.BrotherEncounter;
 using InfernoSkinFix.Example;
 using RoR2;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -51,28 +50,6 @@ namespace InfernoSkinFix.Tests
             Assert.Equal(3, WeaponSlam.waveProjectileCount);
             Assert.Equal(1f, WeaponSlam.pillarProjectilePrefab.transform.localScale.x);
             Assert.IsType<Phase2>(encounter.state);
-            EndRun(run);
-        }
-
-        [Fact]
-        public void PillarGhostFoundByAddressIsScaledAndResetAfterInfernoRun()
-        {
-            Load();
-            GameObject pillar = WeaponSlam.pillarProjectilePrefab;
-            GameObject ghost = Addressables.LoadAssetAsync<GameObject>(Game.PillarGhostKey).WaitForCompletion();
-            var (mithrix, _, _) = Game.LoadStage();
-            Run run = Game.StartRun(Inferno.Main.InfernoDiffIndex);
-            mithrix.SetNextState(new WeaponSlam());
-            Assert.Equal(4f, ghost.transform.localScale.x);
-            Assert.Equal(4f, pillar.transform.localScale.x);
-            EndRun(run);
-
-            (mithrix, _, _) = Game.LoadStage();
-            run = Game.StartRun(DifficultyIndex.Hard);
-            mithrix.SetNextState(new WeaponSlam());
-            Assert.Equal(1f, ghost.transform.localScale.x);
-            Assert.Equal(1f, pillar.transform.localScale.x);
-            Assert.Contains("CleanupPillar replacement: Mithrix pillar reset to normal size after the Inferno run (pillar and its visual at 1x)", Log);
             EndRun(run);
         }
     }

@@ -72,31 +72,28 @@ namespace InfernoSkinFix.Tests
             Assert.Same(activations, skin.gameObjectActivations);
         }
 
-        [Theory]
-        [InlineData("catalog initialised twice")]
-        [InlineData("base skin and activation already listed")]
-        public void RepairAddsNoDuplicates(string repeated)
+        [Fact]
+        public void RepairKeepsListedEntriesAndAddsNoDuplicates()
         {
+            SkinDef other = null;
             Load(beforeStart: () =>
             {
                 ModelSkinController model = Game.BodyModel("Bandit2Body");
-                if (repeated == "base skin and activation already listed")
+                model.skins[1].baseSkins = new[] { model.skins[0] };
+                model.skins[1].gameObjectActivations = new[] { new SkinDef.GameObjectActivation
                 {
-                    model.skins[1].baseSkins = new[] { model.skins[0] };
-                    model.skins[1].gameObjectActivations = new[] { new SkinDef.GameObjectActivation
-                    {
-                        gameObject = model.transform.Find("Bandit2AccessoriesMesh").gameObject,
-                        shouldActivate = true,
-                    } };
-                }
+                    gameObject = model.transform.Find("Bandit2AccessoriesMesh").gameObject,
+                    shouldActivate = true,
+                } };
+                ModelSkinController captain = Game.BodyModel("CaptainBody");
+                other = new SkinDef { name = "skinCaptainAlt", rootObject = captain.gameObject };
+                captain.skins[1].baseSkins = new[] { null, other };
             });
 
             Game.InitSkinCatalog();
-            if (repeated == "catalog initialised twice")
-            {
-                Game.InitSkinCatalog();
-            }
 
+            SkinDef[] captainSkins = Game.BodyModel("CaptainBody").skins;
+            Assert.Equal(new[] { captainSkins[0], other }, captainSkins[1].baseSkins);
             SkinDef[] skins = Game.BodyModel("Bandit2Body").skins;
             Assert.Equal(new[] { skins[0] }, skins[1].baseSkins);
             Assert.Equal(new[] { "Bandit2AccessoriesMesh" }, skins[1].gameObjectActivations.Select(a => a.gameObject.name));

@@ -79,8 +79,6 @@ namespace EntityStates.BrotherMonster
     {
         public static GameObject waveProjectileLeftPrefab;
 
-        public int wavesFired;
-
         /// <summary>A stationary wave starts where it is told; a moving one at Mithrix's feet.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FireWave(Vector3 position, bool useStationary, bool incrementCount)
@@ -90,10 +88,6 @@ namespace EntityStates.BrotherMonster
             {
                 ProjectileManager.instance.FireProjectile(waveProjectileLeftPrefab, useStationary ? position : body.footPosition,
                     Quaternion.identity, gameObject, body.damage, 0f, false);
-            }
-            if (incrementCount)
-            {
-                wavesFired++;
             }
         }
     }
@@ -107,14 +101,12 @@ namespace EntityStates.MiniMushroom
         public float baseDuration = 2.5f;
         public float damageCoefficient = 1f;
         public float chargeTime;
-        public float duration;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {
             base.OnEnter();
             chargeTime = baseChargeTime;
-            duration = baseDuration;
         }
     }
 }

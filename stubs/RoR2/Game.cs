@@ -13,18 +13,7 @@ namespace RoR2
 {
     public enum DifficultyIndex
     {
-        Invalid = -1,
-        Easy,
-        Normal,
         Hard,
-        Eclipse1,
-        Eclipse2,
-        Eclipse3,
-        Eclipse4,
-        Eclipse5,
-        Eclipse6,
-        Eclipse7,
-        Eclipse8,
         Count,
     }
 
@@ -46,13 +35,7 @@ namespace RoR2
         public static event Action<Run> onRunDestroyGlobal;
         public static event Action<Run, RuleBook> onRunSetRuleBookGlobal;
 
-        public RuleBook ruleBook { get; private set; }
-
-        public void SetRuleBook(RuleBook newRuleBook)
-        {
-            ruleBook = newRuleBook;
-            onRunSetRuleBookGlobal?.Invoke(this, newRuleBook);
-        }
+        public void SetRuleBook(RuleBook newRuleBook) => onRunSetRuleBookGlobal?.Invoke(this, newRuleBook);
 
         private void Start() => onRunStartGlobal?.Invoke(this);
 
@@ -222,14 +205,6 @@ namespace RoR2.Projectile
     {
         public GameObject ghostPrefab;
         public AssetReference ghostPrefabAddress;
-        public GameObject owner;
-    }
-
-    public class ProjectileDamage : MonoBehaviour
-    {
-        public float damage;
-        public float force;
-        public bool crit;
     }
 
     public class ProjectileManager : MonoBehaviour
@@ -240,23 +215,11 @@ namespace RoR2.Projectile
 
         private void OnDestroy() => instance = instance == this ? null : instance;
 
-        /// <summary>Spawns a copy of the prefab into the scene, owned by the owner and carrying the damage.</summary>
+        /// <summary>Spawns a copy of the prefab into the scene.</summary>
         public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner,
             float damage, float force, bool crit)
         {
-            GameObject projectile = UnityEngine.Object.Instantiate(prefab, position, rotation);
-            ProjectileController controller = projectile.GetComponent<ProjectileController>();
-            if (controller)
-            {
-                controller.owner = owner;
-            }
-            ProjectileDamage projectileDamage = projectile.GetComponent<ProjectileDamage>();
-            if (projectileDamage)
-            {
-                projectileDamage.damage = damage;
-                projectileDamage.force = force;
-                projectileDamage.crit = crit;
-            }
+            UnityEngine.Object.Instantiate(prefab, position, rotation);
         }
     }
 }

@@ -13,8 +13,6 @@ namespace RoR2.ContentManagement
     public enum AsyncReferenceHandleUnloadType
     {
         AtWill,
-        OnSceneUnload,
-        Preload,
     }
 }
 

@@ -27,7 +27,6 @@ namespace UnityEngine.SceneManagement
     public enum LoadSceneMode
     {
         Single,
-        Additive,
     }
 
     public static class SceneManager

@@ -70,7 +70,6 @@ namespace UnityEngine
         {
             GameObject copy = Instantiate(original, null, false);
             copy.transform.position = position;
-            copy.transform.rotation = rotation;
             return copy;
         }
     }
@@ -241,10 +240,9 @@ namespace UnityEngine
         private Transform parentTransform;
 
         public Vector3 position;
-        public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
@@ -278,7 +276,6 @@ namespace UnityEngine
         internal void CopyPose(Transform other)
         {
             position = other.position;
-            rotation = other.rotation;
             localScale = other.localScale;
         }
     }
