@@ -71,7 +71,7 @@ namespace InfernoSkinFix.Example
             (mithrix, _, _) = Game.LoadStage();
             run = Game.StartRun(DifficultyIndex.Hard);
             mithrix.SetNextState(new WeaponSlam());
-            game.LogInfo($"Mithrix slams: pillar at {WeaponSlam.pillarProjectilePrefab.transform.localScale.x}x");
+            game.LogInfo($"Mithrix slams: pillar at {WeaponSlam.pillarProjectilePrefab.transform.localScale.x}x, {Spawned("BrotherSunderWave")} slam waves");
             Object.Destroy(run);
             Game.Frames(1);
 

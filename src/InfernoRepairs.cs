@@ -24,6 +24,7 @@ namespace InfernoSkinFix
         private static InfernoBinding inferno;
         private static GameObject pillarGhost;
         private static bool pillarScaled;
+        private static (float, float, int, float, float, float)? gameSlam;
 
         /// <summary>
         /// The shared list is cleared first, so calling this again rebuilds the registrations
@@ -240,6 +241,10 @@ namespace InfernoSkinFix
         {
             string pillar = "pillar unchanged (Mithrix changes off)";
             bool burstArmed = false;
+            // The game's own slam statics are kept from before the first tuning, so that the
+            // cleanup can put them back after the Inferno run.
+            gameSlam ??= (WeaponSlam.duration, WeaponSlam.waveProjectileArc, WeaponSlam.waveProjectileCount,
+                WeaponSlam.waveProjectileDamageCoefficient, WeaponSlam.waveProjectileForce, WeaponSlam.weaponForce);
             if (inferno.MithrixChangesEnabled)
             {
                 WeaponSlam.waveProjectileArc = 360f;
@@ -272,6 +277,13 @@ namespace InfernoSkinFix
             // would survive into the next run's normal-size slam.
             try
             {
+                // The slam statics are as lasting as the pillar, so the game's values go back too.
+                if (gameSlam.HasValue)
+                {
+                    (WeaponSlam.duration, WeaponSlam.waveProjectileArc, WeaponSlam.waveProjectileCount,
+                        WeaponSlam.waveProjectileDamageCoefficient, WeaponSlam.waveProjectileForce, WeaponSlam.weaponForce) = gameSlam.Value;
+                    gameSlam = null;
+                }
                 // Restoring the pillar calls ScalePillar(1f), which clears the flag, so this logs
                 // once per scaled run.
                 if (pillarScaled)

@@ -75,6 +75,7 @@ namespace InfernoSkinFix
                     // Only failures are recorded. A skin with no entry here is checked again by
                     // Report against its baked result.
                     if (failure != null) failures[repair.Skin] = failure;
+                    else failures.Remove(repair.Skin);
                 }
                 catch (Exception e) { failures[repair.Skin] = e.GetType().Name + ": " + e.Message; }
             }

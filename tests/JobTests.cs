@@ -156,6 +156,8 @@ namespace InfernoSkinFix.Tests
             run = Game.StartRun(DifficultyIndex.Hard);
             mithrix.SetNextState(new WeaponSlam());
             Assert.Equal((1f, 1f), (WeaponSlam.pillarProjectilePrefab.transform.localScale.x, ghost.transform.localScale.x));
+            Assert.Equal((90f, 3, 1f, -1000f, -1500f), (WeaponSlam.waveProjectileArc, WeaponSlam.waveProjectileCount,
+                WeaponSlam.waveProjectileDamageCoefficient, WeaponSlam.waveProjectileForce, WeaponSlam.weaponForce));
             // Inferno's own hooks give the same results in this game, so each repair's own line shows it ran.
             foreach (string repair in new[] { "WeaponSlam replacement active", "FireWave replacement active", "Mithrix Phase 2 repair active",
                 "SporeGrenade replacement active", "CleanupPillar replacement: Mithrix pillar reset to normal size after the Inferno run (pillar and its visual at 1x)" })
