@@ -91,15 +91,15 @@ namespace InfernoSkinFix
         {
             var isAdd = accessor.Name.StartsWith("add_", StringComparison.Ordinal);
             var eventName = HookPlanEntry.EventName(accessor);
-            var dunno = accessor.DeclaringType;
+            var hookType = accessor.DeclaringType;
             entry.Action = isAdd ? HookPlanAction.Install : HookPlanAction.RemoveCleanup;
             entry.HookDelegateType = accessor.GetParameters()[0].ParameterType;
             // Both accessors are looked up whichever one the IL used, so the hook can be both
             // installed and removed.
-            entry.AddAccessor = isAdd ? accessor : dunno.GetMethod("add_" + eventName, BindingFlags.Public | BindingFlags.Static, null, new[] { entry.HookDelegateType }, null);
-            entry.RemoveAccessor = isAdd ? dunno.GetMethod("remove_" + eventName, BindingFlags.Public | BindingFlags.Static, null, new[] { entry.HookDelegateType }, null) : accessor;
+            entry.AddAccessor = isAdd ? accessor : hookType.GetMethod("add_" + eventName, BindingFlags.Public | BindingFlags.Static, null, new[] { entry.HookDelegateType }, null);
+            entry.RemoveAccessor = isAdd ? hookType.GetMethod("remove_" + eventName, BindingFlags.Public | BindingFlags.Static, null, new[] { entry.HookDelegateType }, null) : accessor;
 
-            if (dunno.Namespace.StartsWith("IL.", StringComparison.Ordinal))
+            if (hookType.Namespace.StartsWith("IL.", StringComparison.Ordinal))
             {
                 entry.Incompatibility = "IL hooks inside ApplyHooks are not expected (Inferno 1.7.8 has none)";
                 return;
