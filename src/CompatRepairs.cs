@@ -226,32 +226,32 @@ namespace InfernoSkinFix
         /// </summary>
         public static InfernoBinding Bind(PluginInfo inferno)
         {
-            var i = new InfernoBinding
+            var binding = new InfernoBinding
             {
                 Assembly = inferno.Instance.GetType().Assembly,
                 Version = inferno.Metadata.Version.ToString(),
             };
 
-            var main = i.Find("Inferno.Main");
-            var hook = i.Find("Inferno.Skill_Misc.HookBehavior");
-            var eclipse = i.Find("Inferno.Eclipse.InfernalEclipse");
+            var main = binding.Find("Inferno.Main");
+            var hook = binding.Find("Inferno.Skill_Misc.HookBehavior");
+            var eclipse = binding.Find("Inferno.Eclipse.InfernalEclipse");
 
-            i.ApplyHooks = i.Method(hook, "ApplyHooks", typeof(void));
-            i.UndoHooks = i.Method(hook, "UndoHooks", typeof(void));
-            i.SetUpIcon = i.Method(eclipse, "SetUpIcon", typeof(IEnumerator));
-            i.JankAsHell = i.Method(eclipse, "JankAsHell", typeof(IEnumerator), typeof(UnityEngine.SceneManagement.Scene));
-            i.SwapIcons = i.Method(eclipse, "SwapIcons", typeof(void), typeof(int), typeof(Transform));
+            binding.ApplyHooks = binding.Method(hook, "ApplyHooks", typeof(void));
+            binding.UndoHooks = binding.Method(hook, "UndoHooks", typeof(void));
+            binding.SetUpIcon = binding.Method(eclipse, "SetUpIcon", typeof(IEnumerator));
+            binding.JankAsHell = binding.Method(eclipse, "JankAsHell", typeof(IEnumerator), typeof(UnityEngine.SceneManagement.Scene));
+            binding.SwapIcons = binding.Method(eclipse, "SwapIcons", typeof(void), typeof(int), typeof(Transform));
 
-            i.enableMithrixChanges = i.Config(main, "EnableMithrixChanges");
-            i.infernalEclipse = i.Config(main, "InfernalEclipse");
+            binding.enableMithrixChanges = binding.Config(main, "EnableMithrixChanges");
+            binding.infernalEclipse = binding.Config(main, "InfernalEclipse");
 
-            i.hasFiredField = i.Field(main, "hasFired", typeof(bool));
+            binding.hasFiredField = binding.Field(main, "hasFired", typeof(bool));
             // The bundle is held in a field named "inferno".
-            i.bundleField = i.Field(main, "inferno", typeof(AssetBundle));
+            binding.bundleField = binding.Field(main, "inferno", typeof(AssetBundle));
             // A null type accepts any field assignable to IList.
-            i.overlaysField = i.Field(eclipse, "languageOverlays", null);
-            i.overlaysEEField = i.Field(eclipse, "languageOverlaysEE", null);
-            return i;
+            binding.overlaysField = binding.Field(eclipse, "languageOverlays", null);
+            binding.overlaysEEField = binding.Field(eclipse, "languageOverlaysEE", null);
+            return binding;
         }
 
         private Type Find(string name)
