@@ -347,7 +347,7 @@ namespace InfernoSkinFix
         private static void InitCore()
         {
             // Instance is null when the plugin is listed but was not loaded.
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("HIFU.Inferno", out var infernoInfo) || infernoInfo.Instance == null)
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(InfernoSkins.InfernoGuid, out var infernoInfo) || infernoInfo.Instance == null)
             {
                 CompatLog.Error("Inferno is not loaded; nothing to repair.");
                 return;
