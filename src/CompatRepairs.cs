@@ -14,7 +14,6 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
 using UnityEngine.Networking;
 using UI = UnityEngine.UI;
-using static InfernoSkinFix.InfernoCompat;
 
 // --- IL scan ---------------------------------------------------------------
 
