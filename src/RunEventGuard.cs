@@ -63,7 +63,7 @@ namespace InfernoSkinFix
             // A null field means the event has no subscribers, so there is nothing to wrap.
             if (!(field.GetValue(null) is Delegate whole)) return 0;
 
-            var list = (Delegate[])whole.GetInvocationList().Clone();
+            var list = whole.GetInvocationList();
             var count = 0;
             for (var i = 0; i < list.Length; i++)
             {
